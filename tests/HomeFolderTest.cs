@@ -29,6 +29,6 @@ public abstract class HomeFolderTest : IDisposable
         var stream = client.GetStream();
         await stream.WriteAsync(Encoding.UTF8.GetBytes(head + "\r\n\r\n"));
         await stream.WriteAsync(body);
-        return await new StreamReader(stream).ReadToEndAsync();
+        return await new StreamReader(stream).ReadToEndAsync().WaitAsync(TimeSpan.FromSeconds(10));
     }
 }
