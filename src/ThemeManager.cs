@@ -72,6 +72,14 @@ internal static class ThemeManager
                 });
                 border.Background = IsDark ? Translate(original.Background, background: true) : original.Background;
                 border.BorderBrush = IsDark ? DarkStroke : original.Border;
+                if (!IsDark && border.TemplatedParent != null)
+                {
+                    // A border inside a control's template takes its brushes from that control,
+                    // which may already be dark when they are captured, so light clears them and
+                    // the template shows the control's own brushes again.
+                    border.ClearValue(Border.BackgroundProperty);
+                    border.ClearValue(Border.BorderBrushProperty);
+                }
             }
             if (child is TextBlock text)
             {
