@@ -59,16 +59,16 @@ internal sealed class TrayPopup : Window
                 BorderThickness = new Thickness(0), Background = Brushes.Transparent, Cursor = WpfCursors.Hand,
                 HorizontalContentAlignment = HorizontalAlignment.Stretch
             };
-            var grid = new DockPanel { LastChildFill = true };
+            var row = new DockPanel { LastChildFill = true };
             var icon = new TextBlock
             {
                 Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 16,
                 Foreground = new SolidColorBrush(danger ? Color.FromRgb(213, 76, 85) : Color.FromRgb(65, 117, 203)),
                 VerticalAlignment = VerticalAlignment.Center, Width = 31
             };
-            DockPanel.SetDock(icon, Dock.Right); grid.Children.Add(icon);
-            grid.Children.Add(new TextBlock { Text = caption, FontSize = 13.5, Foreground = new SolidColorBrush(danger ? Color.FromRgb(213, 76, 85) : ink), VerticalAlignment = VerticalAlignment.Center });
-            button.Content = grid;
+            DockPanel.SetDock(icon, Dock.Right); row.Children.Add(icon);
+            row.Children.Add(new TextBlock { Text = caption, FontSize = 13.5, Foreground = new SolidColorBrush(danger ? Color.FromRgb(213, 76, 85) : ink), VerticalAlignment = VerticalAlignment.Center });
+            button.Content = row;
             var template = new FrameworkElementFactory(typeof(Border));
             template.SetValue(Border.CornerRadiusProperty, new CornerRadius(9));
             template.SetBinding(Border.BackgroundProperty, new System.Windows.Data.Binding("Background") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
@@ -113,7 +113,7 @@ internal sealed class TrayPopup : Window
         // convert the physical monitor work area before using it for placement.
         var cursor = WinFormsCursor.Position;
         var work = WinFormsScreen.FromPoint(cursor).WorkingArea;
-        var scale = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+        var scale = VisualTreeHelper.GetDpi(this);
         double physicalWidth = ActualWidth * scale.DpiScaleX;
         double physicalHeight = ActualHeight * scale.DpiScaleY;
         double x = Math.Clamp(cursor.X - physicalWidth + 24, work.Left, Math.Max(work.Left, work.Right - physicalWidth));
