@@ -198,7 +198,7 @@ internal sealed class TransferServer : IDisposable
                 {
                     DeviceSeen?.Invoke(packet.RemoteEndPoint.Address.ToString());
                     byte[] response = Encoding.UTF8.GetBytes($"INVOICEGO_RECEIVER|1.0|{Port}|{Environment.MachineName}");
-                    await udp!.SendAsync(response, packet.RemoteEndPoint, ct);
+                    await discoverySocket.SendAsync(response, packet.RemoteEndPoint, ct);
                 }
             }
         }
